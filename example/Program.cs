@@ -55,6 +55,9 @@ for (int p = 12; p + 8 <= wav.Length; p += 8 + BitConverter.ToInt32(wav, p + 4))
 bool flotante = formato == 3 && bits == 32;
 if (!flotante && bits != 16) { Console.Error.WriteLine("El WAV debe ser PCM de 16 bits o float de 32 bits."); return 2; }
 int muestras = largo / (bits / 8);
+float[] audioFloat = new float[flotante ? muestras : 0];
+short[] audioShort = new short[flotante ? 0 : muestras];
+Buffer.BlockCopy(wav, datos, flotante ? audioFloat : audioShort, 0, muestras * (bits / 8));
 
 Paths.GameRootPath = juego;
 // kernel32 es del sistema: aquí, el de stubs/, junto al ejemplo.
@@ -90,31 +93,27 @@ if (cliente != null)
     });
 }
 
-// Tramas de 20 ms por el micrófono, al ritmo del reloj.
+// El micrófono manda tramas de 20 ms al ritmo del reloj: silencio y, desde --desde, el WAV.
+static T[] Trama<T>(T[] audio, long desde, int cuantas)
+{
+    var trama = new T[cuantas];
+    for (int i = 0; i < cuantas; i++)
+        if (desde + i >= 0 && desde + i < audio.Length) trama[i] = audio[desde + i];
+    return trama;
+}
 const float Dt = 1f / 30f;
-int porTrama = frecuencia / 50 * canales, enviadas = 0;
+int porTrama = frecuencia / 50 * canales;
+long tramas = 0, inicio = (long)(desde * frecuencia) * canales;
 string enPantalla = "";
 var reloj = Stopwatch.StartNew();
 for (int n = 1; n * Dt <= segundos; n++)
 {
     float ahora = n * Dt;
     Bucle.Fotograma(Dt);
-    while (enviadas < muestras && desde + (float)enviadas / canales / frecuencia <= ahora)
+    for (; (tramas + 1) * 0.02f <= ahora; tramas++)
     {
-        int cuantas = Math.Min(porTrama, muestras - enviadas);
-        if (flotante)
-        {
-            float[] trama = new float[cuantas];
-            Buffer.BlockCopy(wav, datos + enviadas * 4, trama, 0, cuantas * 4);
-            ((LocalVoiceAudioFloat)Partida.VozLocal).Hablar(trama);
-        }
-        else
-        {
-            short[] trama = new short[cuantas];
-            Buffer.BlockCopy(wav, datos + enviadas * 2, trama, 0, cuantas * 2);
-            ((LocalVoiceAudioShort)Partida.VozLocal).Hablar(trama);
-        }
-        enviadas += cuantas;
+        if (flotante) ((LocalVoiceAudioFloat)Partida.VozLocal).Hablar(Trama(audioFloat, tramas * porTrama - inicio, porTrama));
+        else ((LocalVoiceAudioShort)Partida.VozLocal).Hablar(Trama(audioShort, tramas * porTrama - inicio, porTrama));
     }
     if (remoto != null && segundoRemoto > ahora - Dt && segundoRemoto <= ahora)
     {
