@@ -175,9 +175,7 @@ public class Enemy : MonoBehaviour
 {
     public bool HasHealth = true;
     public EnemyHealth Health;
-    /// <summary>The view IDs given to PlayerAdded.</summary>
-    public List<int> Jugadores = new List<int>();
-    public void PlayerAdded(int photonID) => Jugadores.Add(photonID);
+    public void PlayerAdded(int photonID) => Console.WriteLine($"[Juego] {name} conoce al jugador {photonID}");
 }
 
 public class EnemyHealth : MonoBehaviour { public bool spawnValuable = true; }

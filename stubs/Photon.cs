@@ -107,17 +107,14 @@ namespace Photon.Pun
         /// <summary>The local player becomes the room's master.</summary>
         public static void PasarMaster() => master = local;
 
-        /// <summary>Back to offline: no room, actor 1, nothing pending.</summary>
-        public static void Salir() => Empezar(1, false);
-
-        private static void Empezar(int actor, bool enSala = true)
+        private static void Empezar(int actor)
         {
             jugadores.Clear();
             pendientes.Clear();
             local = new Player { ActorNumber = actor, NickName = local.NickName };
             master = null;
-            sala = enSala ? new Room() : null;
-            if (enSala) jugadores.Add(local);
+            sala = new Room();
+            jugadores.Add(local);
         }
 
         // Como por la red: llega una copia.

@@ -90,9 +90,12 @@ internal static class Entorno
         return Ejecutar("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), juego, wav }.Concat(opciones).ToArray());
     }
 
-    /// <summary>The settings the tests start from, whatever an earlier test left.</summary>
-    internal static void Ajustes()
+    /// <summary>A new level with the tests' settings, hosting the room or as a client, run until the word list has shown.</summary>
+    internal static void Nivel(bool host = true, int superados = 0, bool flotante = false, int frecuencia = 16000, int canales = 1,
+                               string palabras = "monster, door", params (int, string)[] remotos)
     {
+        // Los ajustes de partida, sea lo que sea lo que dejó otra prueba.
+        Plugin.PalabrasPersonalizadas.Value = palabras;
         Plugin.PalabrasIniciales.Value = 2;
         Plugin.PalabrasPorNivel.Value = 1;
         Plugin.MaximoPalabras.Value = 8;
@@ -101,16 +104,7 @@ internal static class Entorno
         Plugin.EsperaEntreApariciones.Value = 0f;
         Plugin.MaximoALaVez.Value = 0;
         Plugin.PermitirGrupos.Value = false;
-    }
-
-    /// <summary>A new level with the room as given (null: offline), run until the word list has shown.</summary>
-    internal static void Nivel(bool? host = true, int superados = 0, bool flotante = false, int frecuencia = 16000, int canales = 1,
-                               string palabras = "monster, door", params (int, string)[] remotos)
-    {
-        Ajustes();
-        Plugin.PalabrasPersonalizadas.Value = palabras;
-        if (host == null) Photon.Pun.PhotonNetwork.Salir();
-        else if (host.Value) Photon.Pun.PhotonNetwork.Alojar();
+        if (host) Photon.Pun.PhotonNetwork.Alojar();
         else Photon.Pun.PhotonNetwork.Unirse(2, 1);
         Partida.EmpezarNivel(superados, flotante, frecuencia, canales, "JUGADOR", remotos);
         Frames(3f);
