@@ -25,7 +25,7 @@ namespace Tests;
 internal static class Entorno
 {
     internal static readonly string Raiz = BuscarRaiz(AppContext.BaseDirectory);
-    internal static readonly string Juego = Path.Combine(Path.GetTempPath(), "palabra-pruebas-" + Environment.ProcessId);
+    internal static readonly string Juego = Path.Combine(AppContext.BaseDirectory, "juego");
     internal static readonly string Carpeta = Path.Combine(Juego, "BepInEx", "plugins", "ForbiddenWords");
     private static List<string> lineas => Oyente.Lineas;
     private static Stopwatch reloj => Oyente.Reloj;
@@ -33,8 +33,9 @@ internal static class Entorno
 
     static Entorno()
     {
+        // Cada ejecución empieza de cero: sin ajustes ni modelo descomprimido de la anterior.
+        if (Directory.Exists(Juego)) Directory.Delete(Juego, true);
         Preparar(Juego, "[Words]\nStartingWords = 99\n");
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Juego, true);
         ManualLogSource.AlEscribir += Oyente.Anotar;
         new Harmony("pruebas").Patch(AccessTools.Method(typeof(Reconocedor), nameof(Reconocedor.Alimentar)),
                                      prefix: new HarmonyMethod(typeof(Oyente), nameof(Oyente.Escuchar)));
