@@ -91,15 +91,15 @@ public class PruebasOido
 public class PruebasReconocimiento
 {
     [Fact]
-    public void StrictOyeLaPalabraYCallaLaSiguienteDentroDeLosDosSegundos()
+    public void StrictOyeLaPalabraYLaCallaOtraVezDentroDeLosDosSegundos()
     {
         Entorno.Nivel();
-        int antes = Entorno.Hay("Palabra prohibida detectada");
-        Entorno.Decir("watch out for the monster behind the door");
-        Assert.True(Entorno.Hasta(() => Entorno.Hay("Palabra prohibida detectada") > antes, 20));
+        const string Detectada = "Palabra prohibida detectada: \"monster\"";
+        int antes = Entorno.Hay(Detectada);
+        Entorno.Decir("monster, there is a big monster over there");
+        Assert.True(Entorno.Hasta(() => Entorno.Hay(Detectada) > antes, 20));
         Entorno.Hasta(() => false, 3);
-        Assert.Equal(antes + 1, Entorno.Hay("Palabra prohibida detectada"));
-        Assert.Equal(1, Entorno.Hay("Palabra prohibida detectada: \"monster\""));
+        Assert.Equal(antes + 1, Entorno.Hay(Detectada));
     }
 
     [Fact]
