@@ -83,11 +83,11 @@ internal static class Entorno
 
     internal static int Hay(string texto) { lock (lineas) return lineas.Count(l => l.Contains(texto)); }
 
-    /// <summary>The example run on a game folder, with the speech of the README's example.</summary>
+    /// <summary>The example run on a game folder with a phrase in which "door" is heard with a confidence of 0.01.</summary>
     internal static string Ejemplo(string juego, params string[] opciones)
     {
         string wav = Path.Combine(juego, "monster.wav");
-        Ejecutar("flite", "-voice", "slt", "-t", "watch out for the monster behind the door", "-o", wav);
+        Ejecutar("flite", "-voice", "slt", "-t", "behind the door there is a monster", "-o", wav);
         return Ejecutar("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), juego, wav }.Concat(opciones).ToArray());
     }
 

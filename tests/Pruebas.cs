@@ -103,13 +103,14 @@ public class PruebasReconocimiento
     }
 
     [Fact]
-    public void SensitiveOyeLaPalabraEnElEjemplo()
+    public void SensitiveOyeLaPalabraYCallaLaQueNoLlegaALaConfianza()
     {
         string juego = Path.Combine(Entorno.Juego, "sensible");
         Entorno.Preparar(juego, "[Words]\nCustomList = monster, door\n[Recognition]\nMode = Sensitive\n");
         string salida = Entorno.Ejemplo(juego, "--desde", "3", "--segundos", "9");
-        Assert.Contains("modo Sensitive", salida);
+        Assert.Contains("modo Sensitive, confianza mínima 0.90", salida);
         Assert.Contains("Palabra prohibida detectada: \"monster\"", salida);
+        Assert.DoesNotContain("Palabra prohibida detectada: \"door\"", salida);
     }
 
     [Fact]
