@@ -37,9 +37,7 @@ namespace Photon.Realtime
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
-            foreach (KeyValuePair<object, object> p in propertiesToSet)
-                if (p.Value == null) CustomProperties.Remove(p.Key);
-                else CustomProperties[p.Key] = p.Value;
+            foreach (KeyValuePair<object, object> p in propertiesToSet) CustomProperties[p.Key] = p.Value;
             Console.WriteLine("[Photon] propiedades de la sala: " + string.Join(", ", propertiesToSet));
             return true;
         }
@@ -153,11 +151,10 @@ namespace Photon.Voice
         private readonly List<IProcessor<T>> procesos = new List<IProcessor<T>>();
         public void AddPostProcessor(params IProcessor<T>[] processors) => procesos.AddRange(processors);
 
-        /// <summary>Pushes one microphone frame through the processors in order; null stops it.</summary>
+        /// <summary>Pushes one microphone frame through the processors in order.</summary>
         public void Hablar(T[] trama)
         {
-            foreach (IProcessor<T> p in procesos)
-                if ((trama = p.Process(trama)) == null) return;
+            foreach (IProcessor<T> p in procesos) trama = p.Process(trama);
         }
     }
 

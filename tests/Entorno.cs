@@ -111,6 +111,16 @@ internal static class Entorno
         Frames(3f);
     }
 
+    /// <summary>A level as a client, whose remote host has put its words and round in the room.</summary>
+    internal static void Cliente(string palabras, int ronda)
+    {
+        Nivel(host: false);
+        Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
+        {
+            { "ForbiddenWords.words", palabras }, { "ForbiddenWords.round", ronda }
+        });
+    }
+
     internal static void Frames(float segundos)
     {
         for (float t = 0; t < segundos; t += 0.05f) Bucle.Fotograma(0.05f);

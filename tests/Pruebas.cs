@@ -130,8 +130,7 @@ public class PruebasReconocimiento
         Assert.Equal(new[] { "monster" }, Red.Activas);
         Assert.True(Entorno.Hay("1 palabra(s) de la lista no existen en el vocabulario") > 0);
         // Un cliente las toma de la sala tal cual: avisa el reconocedor.
-        Entorno.Nivel(host: false);
-        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "ForbiddenWords.words", "door|xyzzy" }, { "ForbiddenWords.round", 50 } });
+        Entorno.Cliente("door|xyzzy", 50);
         Assert.True(Entorno.Hasta(() => Entorno.Hay("no conoce y no puede detectar: xyzzy") > 0, 5));
     }
 }
@@ -218,8 +217,7 @@ public class PruebasRed
     [Fact]
     public void UnNuevoHostSeQuedaConLasPalabrasDeLaSala()
     {
-        Entorno.Nivel(host: false);
-        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "ForbiddenWords.words", "gato|perro" }, { "ForbiddenWords.round", 70 } });
+        Entorno.Cliente("gato|perro", 70);
         Entorno.Frames(1f);
         int rondas = Entorno.Hay("Ronda ");
         PhotonNetwork.PasarMaster();
@@ -231,8 +229,7 @@ public class PruebasRed
     [Fact]
     public void LosClientesVenLaListaUnaVezPorRonda()
     {
-        Entorno.Nivel(host: false);
-        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "ForbiddenWords.words", "gato|perro" }, { "ForbiddenWords.round", 101 } });
+        Entorno.Cliente("gato|perro", 101);
         Entorno.Frames(3f);
         Assert.EndsWith("GATO  ·  PERRO", Entorno.Pantalla());
         Entorno.Frames(10f);
