@@ -74,13 +74,17 @@ namespace PalabraProhibida
             {
                 // Recién convertido en anfitrión: se queda con las palabras que ya había en la sala.
                 string guardadas = !eraHost && propiedades != null ? propiedades[PropiedadPalabras] as string : null;
+                if (guardadas != null)
+                {
+                    // También entre niveles: la ronda sigue la de la sala.
+                    ronda = propiedades[PropiedadRonda] is int rondaGuardada ? rondaGuardada : 0;
+                }
                 if (guardadas != null && nivelListo)
                 {
                     Usar(guardadas.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
-                    // Marks this level as drawn and keeps the round, so the list is neither
+                    // Marks this level as drawn and its round as shown, so the list is neither
                     // redrawn nor shown again.
                     nivelSorteado = LevelGenerator.Instance.GetInstanceID();
-                    ronda = propiedades[PropiedadRonda] is int rondaGuardada ? rondaGuardada : 0;
                     rondaMostrada = ronda;
                 }
                 // A different LevelGenerator instance means a new level, and the host draws once
