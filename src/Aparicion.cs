@@ -80,7 +80,7 @@ internal static class Aparicion {
                     p.Enemy.PlayerAdded(j.photonView.ViewID);
             SinNucleo(p);
             invocados.Add(new Invocado { Padre = p, Punto = punto, Origen = jugador.transform.position,
-                                         Fase = Fase.Esperando, Reloj = Mas });    // plazo para llegar a aparecer
+                                         Fase = Fase.Esperando, Reloj = PlazoParaAparecer });    // plazo para llegar a aparecer
             nuevos++;
         }
 
@@ -188,7 +188,7 @@ internal static class Aparicion {
         }
     }
 
-    private const float Mas = 20f;
+    private const float PlazoParaAparecer = 20f;
 
     private const float RespiroEntreApariciones = 0.5f;
 
@@ -230,15 +230,15 @@ internal static class Aparicion {
 
     private static List<EnemySetup> Filtrar(List<EnemySetup> lista)
     {
-        var sitio = new List<EnemySetup>();
+        var validos = new List<EnemySetup>();
         foreach (EnemySetup e in lista)
         {
-            if (!e || e.spawnObjects == null || e.spawnObjects.Count == 0 || sitio.Contains(e)) continue;
+            if (!e || e.spawnObjects == null || e.spawnObjects.Count == 0 || validos.Contains(e)) continue;
             // Setups with more than one spawn object are groups and need PermitirGrupos.
             if (e.spawnObjects.Count > 1 && !Plugin.PermitirGrupos.Value) continue;
-            sitio.Add(e);
+            validos.Add(e);
         }
-        return sitio;
+        return validos;
     }
 
     // Un punto del nivel, fuera del camión, a una distancia razonable del jugador; si no hay
