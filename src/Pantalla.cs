@@ -34,11 +34,11 @@ internal static class Pantalla
 
     internal static void MostrarDicha(string nombre, string palabra)
     {
-        string quien = Listas.Dijo(Plugin.Ingles);
+        string dijo = Listas.Dijo(Plugin.Ingles);
 
         // El quién va con tamaño menor; lo que se lee de lejos es la palabra.
         textoDicha =
-            $"<size=45%>{nombre.ToUpperInvariant()} {quien}</size>\n" +
+            $"<size=45%>{nombre.ToUpperInvariant()} {dijo}</size>\n" +
             $"\"{palabra.ToUpperInvariant()}\"";
 
         dichaDesde = Time.unscaledTime;
@@ -125,10 +125,10 @@ internal static class Pantalla
 
         bool esDicha = elegido == Tipo.Dicha;
         float t = ahora - inicio;
-        float quedan = esDicha ? 0.45f : 0.3f;
+        float duracionGolpe = esDicha ? 0.45f : 0.3f;
         // The impact decays from 1 to 0 over 0.45 s for a word and 0.3 s for the list, then is
         // squared. Halfway through a word it is 0.25, which gives scale 1.4.
-        float golpe = Mathf.Clamp01(1f - t / quedan);
+        float golpe = Mathf.Clamp01(1f - t / duracionGolpe);
         golpe *= golpe;
         // Fades in over 0.08 s and out over the last 0.5 s, so 0.25 s before the end the alpha is
         // 0.5.
@@ -141,7 +141,7 @@ internal static class Pantalla
         rt.localScale = Vector3.one * (1f + (esDicha ? 1.6f : 0.4f) * golpe);
         // A said word keeps a 2.5-unit shake after the impact ends, while the list settles
         // completely.
-        rt.anchoredPosition = (Vector2)UnityEngine.Random.insideUnitCircle *
+        rt.anchoredPosition = UnityEngine.Random.insideUnitCircle *
             ((esDicha ? 30f : 8f) * golpe + (esDicha ? 2.5f : 0f));
 
         Color c;
