@@ -118,7 +118,7 @@ namespace PalabraProhibida
             // effect only after a restart.
             Reconocedor.Iniciar(carpeta, Ingles, ModoReconocimiento.Value, ConfianzaMinima.Value);
             new Harmony(Guid).PatchAll();
-            Log.LogInfo("ForbiddenWords 1.0.0 cargado. Idioma: " + (Ingles ? "inglés" : "español"));
+            Log.LogInfo(Nombre + " " + Version + " cargado. Idioma: " + (Ingles ? "inglés" : "español"));
         }
 
         private static string T(string ingles, string espanol)
